@@ -1,0 +1,50 @@
+using Hostpanel.Sdk.Plugins.Enums;
+using System;
+
+namespace Renrelia.Hostpanel.Plugins.Sectigo.Domain
+{
+    /// <summary>
+    /// What an order reports against the panel's lifecycle.
+    /// </summary>
+    public static class SectigoStatuses
+    {
+        /// <summary>
+        /// Codes not listed return null, so a caller cannot read an unknown code as any panel
+        /// state.
+        /// </summary>
+        public static CertificateStatus? Of(int code, DateTimeOffset? notAfter, bool cancelled, DateTimeOffset now)
+        {
+            switch (code)
+            {
+                case 0:
+                    return CertificateStatus.AwaitingSubmission;
+                case -22:
+                    return CertificateStatus.AwaitingConfirmation;
+                case -20:
+                    // Code -20 is the only one that splits on the cancelled flag.
+                    if (cancelled)
+                        return CertificateStatus.Cancelled;
+                    return CertificateStatus.TransactionFailed;
+                case -21:
+                    return CertificateStatus.Revoked;
+                case 1:
+                case 2:
+                    // Codes 1 and 2 count as Expired once notAfter is at or before now; with no
+                    // notAfter the order stays Issued.
+                    return notAfter is { } expiry && expiry <= now
+                        ? CertificateStatus.Expired
+                        : CertificateStatus.Issued;
+                default:
+                    return null;
+            }
+        }
+
+        public static bool WasIssued(CertificateStatus status) =>
+            status is CertificateStatus.Issued
+                or CertificateStatus.Revoked
+                or CertificateStatus.Expired;
+
+        public static bool EndedWithoutCertificate(CertificateStatus status) =>
+            status is CertificateStatus.TransactionFailed or CertificateStatus.Cancelled;
+    }
+}
