@@ -80,8 +80,8 @@ internal static partial class SectigoRequestChecks
 
                 return SectigoRequestCheck.Accept(new SectigoCheckedRequest(csr, domains, dcv.Method, Array.Empty<string>()));
 
-            // ACME, unlike DNS, accepts wildcard names and sends no approvers.
-            case CertificateDcvMethod.Acme:
+            // HTTP, unlike DNS, accepts wildcard names and sends no approvers.
+            case CertificateDcvMethod.Http:
                 return SectigoRequestCheck.Accept(new SectigoCheckedRequest(csr, domains, dcv.Method, Array.Empty<string>()));
 
             // Any other method is refused, including values added to the enum later.

@@ -122,8 +122,8 @@ internal sealed class SectigoStatusOperations
                         : ValueResult<IssuedCertificate, PanelRefusalReason>.Done(issued);
 
             // Pending orders get NotReady, not InvalidState, because they may still issue.
-            case CertificateStatus.PendingValidation:
-            case CertificateStatus.PendingIssuance:
+            case CertificateStatus.Incomplete:
+            case CertificateStatus.Pending:
                     return ValueResult<IssuedCertificate, PanelRefusalReason>.Refused(PanelRefusalReason.NotReady);
 
             // Every other status refuses the download with InvalidState.

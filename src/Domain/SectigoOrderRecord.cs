@@ -15,6 +15,6 @@ namespace Renrelia.Hostpanel.Plugins.Sectigo.Domain;
 /// </param>
 public sealed record SectigoOrderRecord(
     long OrderNumber,
-    SectigoDcvPlan Dcv,
-    bool Cancelled,
-    bool Reissuing);
+    SectigoDcvPlan? Dcv,
+    bool Cancelled = false,
+    bool Reissuing = false);

@@ -17,9 +17,9 @@ namespace Renrelia.Hostpanel.Plugins.Sectigo.Domain
             switch (code)
             {
                 case 0:
-                    return CertificateStatus.AwaitingSubmission;
+                    return CertificateStatus.Incomplete;
                 case -22:
-                    return CertificateStatus.AwaitingConfirmation;
+                    return CertificateStatus.Pending;
                 case -20:
                     // Code -20 is the only one that splits on the cancelled flag.
                     if (cancelled)
@@ -30,17 +30,17 @@ namespace Renrelia.Hostpanel.Plugins.Sectigo.Domain
                 case 1:
                 case 2:
                     // Codes 1 and 2 count as Expired once notAfter is at or before now; with no
-                    // notAfter the order stays Issued.
+                    // notAfter the order stays Active.
                     return notAfter is { } expiry && expiry <= now
                         ? CertificateStatus.Expired
-                        : CertificateStatus.Issued;
+                        : CertificateStatus.Active;
                 default:
                     return null;
             }
         }
 
         public static bool WasIssued(CertificateStatus status) =>
-            status is CertificateStatus.Issued
+            status is CertificateStatus.Active
                 or CertificateStatus.Revoked
                 or CertificateStatus.Expired;
 

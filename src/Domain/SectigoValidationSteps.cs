@@ -23,10 +23,10 @@ namespace Renrelia.Hostpanel.Plugins.Sectigo.Domain
             dcvStatus is DcvCompleted or DcvNotRequired;
 
         public static IReadOnlyList<CertificateValidationStep> Build(
-            SectigoDcvPlan plan,
+            SectigoDcvPlan? plan,
             CertificateStatus status,
-            int? dcvStatus,
-            IReadOnlyList<SectigoDomainDcv> names)
+            int? dcvStatus = null,
+            IReadOnlyList<SectigoDomainDcv>? names = null)
         {
             // With no plan there is one step with no domain or method, its status taken from the
             // order-wide dcvStatus.
@@ -37,7 +37,7 @@ namespace Renrelia.Hostpanel.Plugins.Sectigo.Domain
             // domain matches exactly, case included, is used.
             return plan.Domains
                 .Select(domain => Step(plan, domain,
-                    StepStatus(status, dcvStatus, names.FirstOrDefault(name => name.Domain == domain))))
+                    StepStatus(status, dcvStatus, names?.FirstOrDefault(name => name.Domain == domain))))
                 .ToList();
         }
 
@@ -55,7 +55,7 @@ namespace Renrelia.Hostpanel.Plugins.Sectigo.Domain
                     HttpUrl = plan.Token.HttpUrl(authorization),
                     HttpContent = plan.Token.HttpContent()
                 },
-                CertificateDcvMethod.Cname => step with
+                CertificateDcvMethod.Dns => step with
                 {
                     CnameHost = plan.Token.CnameHost(authorization),
                     CnameTarget = plan.Token.CnameTarget()
