@@ -77,13 +77,13 @@ bool Validate(string arguments)
 }
 
 /// <summary>The host's HTTP channel, here over the Sectigo API replacement.</summary>
-internal sealed class ReplacementTransport(HttpMessageHandler handler) : IPanelTransport
+public sealed class ReplacementTransport(HttpMessageHandler handler) : IPanelTransport
 {
     public HttpClient CreateClient() => new(handler, disposeHandler: false);
 }
 
 /// <summary>The host's document store, here in memory.</summary>
-internal sealed class MemoryPluginStore : IPluginStore
+public sealed class MemoryPluginStore : IPluginStore
 {
     private readonly ConcurrentDictionary<string, string> _entries = new();
 

@@ -1,7 +1,6 @@
 using Hostpanel.Sdk.Plugins.Certificates;
 using Hostpanel.Sdk.Plugins.Enums;
 using Hostpanel.Sdk.Plugins.Provisioning;
-using Hostpanel.Sdk.Plugins.Results;
 using Renrelia.Hostpanel.Plugins.Sectigo.Application.Interfaces;
 using Renrelia.Hostpanel.Plugins.Sectigo.Domain;
 using Renrelia.Hostpanel.Plugins.Sectigo.Domain.Enums;
@@ -32,15 +31,10 @@ internal sealed class SectigoTerminationOperations(ILogger logger, ISectigoOrder
     /// </summary>
     public async Task<PanelActionResult> CancelAsync(ISectigoApi api, CertificateActionContext context, CancellationToken ct)
     {
-        if (SectigoOrderNumbers.TryParse(context.Service.ProvisioningRef) is not { } orderNumber)
+        var (orderNumber, current, ended) = await ReadAsync(api, context.Service, ct);
+        if (current is null)
         {
-            return PanelActionResult.NotFound();
-        }
-
-        var read = await _reader.ReadAsync(api, orderNumber, ct);
-        if (read.Value is not { } current)
-        {
-            return Unread(read);
+            return ended!;
         }
 
         // An issued order has a certificate to revoke instead, and an ended one has nothing left
@@ -68,15 +62,10 @@ internal sealed class SectigoTerminationOperations(ILogger logger, ISectigoOrder
     /// </summary>
     public async Task<PanelActionResult> RevokeAsync(ISectigoApi api, CertificateActionContext context, CancellationToken ct)
     {
-        if (SectigoOrderNumbers.TryParse(context.Service.ProvisioningRef) is not { } orderNumber)
+        var (orderNumber, current, ended) = await ReadAsync(api, context.Service, ct);
+        if (current is null)
         {
-            return PanelActionResult.NotFound();
-        }
-
-        var read = await _reader.ReadAsync(api, orderNumber, ct);
-        if (read.Value is not { } current)
-        {
-            return Unread(read);
+            return ended!;
         }
 
         // As with a reissue, an expired certificate counts as an invalid request and any other
@@ -100,11 +89,21 @@ internal sealed class SectigoTerminationOperations(ILogger logger, ISectigoOrder
     }
 
     /// <summary>
-    /// Passes on a read that gave no state: its refusal, or not found.
+    /// Reads back the order the service names. When there is no state to act on, the result that
+    /// ends the action comes back instead: not found for a reference that is no order number, with
+    /// no call, or the refusal or not found of a read that gave no state.
     /// </summary>
-    private static PanelActionResult Unread(ValueResult<CertificateOrderState, PanelRefusalReason> read)
+    private async Task<(long OrderNumber, CertificateOrderState? Current, PanelActionResult? Ended)> ReadAsync(
+        ISectigoApi api, PanelService service, CancellationToken ct)
     {
-        return read.Reason is { } reason ? PanelActionResult.Refused(reason) : PanelActionResult.NotFound();
+        if (SectigoOrderNumbers.TryParse(service.ProvisioningRef) is not { } orderNumber)
+        {
+            return (0, null, PanelActionResult.NotFound());
+        }
+
+        var read = await _reader.ReadAsync(api, orderNumber, ct);
+        var ended = read.Reason is { } reason ? PanelActionResult.Refused(reason) : PanelActionResult.NotFound();
+        return (orderNumber, read.Value, read.Value is null ? ended : null);
     }
 
     /// <summary>

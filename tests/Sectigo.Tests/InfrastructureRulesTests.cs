@@ -110,15 +110,15 @@ public sealed class InfrastructureRulesTests
     public async Task OrderStoreKeepsARecordWholeOrWithoutItsPlan()
     {
         var host = new Host();
-        var store = new SectigoOrderStore(host);
+        var store = new SectigoOrderStore(host.Store);
         var plan = new SectigoDcvPlan(CertificateDcvMethod.Dns, ["example.com"], new SectigoDcvToken("AB", "cd", "unique"));
 
         await store.SaveAsync(new SectigoOrderRecord(41, plan, Cancelled: true, Reissuing: true), default);
         await store.SaveAsync(new SectigoOrderRecord(42, null), default);
         var whole = await store.FindAsync(41, default);
         var bare = await store.FindAsync(42, default);
-        host.Entries["order:43"] = "{not json";
-        host.Entries["order:44"] = host.Entries["order:42"];
+        await host.Store.SetAsync("order:43", "{not json", default);
+        await host.Store.SetAsync("order:44", (await host.Store.GetAsync("order:42", default))!, default);
 
         Assert.Equal(plan.Token, whole!.Dcv!.Token);
         Assert.Equal(["example.com"], whole.Dcv.Domains);
