@@ -53,8 +53,9 @@ public sealed class SectigoApiReplacement : HttpMessageHandler
                 return false;
             }
 
+            var wasProven = order.AllProven;
             order.Proven.UnionWith(name is null ? order.Request.Names : [name]);
-            if (order.AllProven)
+            if (!wasProven && order.AllProven)
             {
                 order.Certificate = _authority.Issue(order.Request.Csr, order.Request.Names, order.Days);
             }
