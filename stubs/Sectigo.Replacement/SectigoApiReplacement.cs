@@ -24,6 +24,7 @@ public sealed class SectigoApiReplacement : HttpMessageHandler
     private readonly string _loginName;
     private readonly string _password;
     private readonly string _priceList;
+    private readonly HashSet<(int Product, int Days)> _offered;
     private readonly ReplacementAuthority _authority = new();
     private readonly Dictionary<long, ReplacementOrder> _orders = [];
     private readonly Lock _lock = new();
@@ -36,6 +37,11 @@ public sealed class SectigoApiReplacement : HttpMessageHandler
         _password = password;
         using var data = Assembly.GetExecutingAssembly().GetManifestResourceStream("prices.json")!;
         _priceList = new StreamReader(data).ReadToEnd();
+        using var prices = JsonDocument.Parse(_priceList);
+        _offered = prices.RootElement.GetProperty("products").EnumerateArray()
+            .SelectMany(entry => entry.GetProperty("productDetails").EnumerateArray().Select(term =>
+                (entry.GetProperty("productID").GetInt32(), term.GetProperty("productTermDays").GetInt32())))
+            .ToHashSet();
     }
 
     /// <summary>
@@ -122,7 +128,7 @@ public sealed class SectigoApiReplacement : HttpMessageHandler
             return Code(MissingArgument);
         }
 
-        if (!int.TryParse(productText, out var product) || !int.TryParse(daysText, out var days) || !Offers(product, days))
+        if (!int.TryParse(productText, out var product) || !int.TryParse(daysText, out var days) || !_offered.Contains((product, days)))
         {
             return Code(ProductRefused);
         }
@@ -143,15 +149,6 @@ public sealed class SectigoApiReplacement : HttpMessageHandler
         var number = ++_lastOrderNumber;
         _orders[number] = new ReplacementOrder(number, foreignOrderNumber, product, days, fields.GetValueOrDefault("test") == "Y", request);
         return [.. Code(0), ("orderNumber", Number(number))];
-    }
-
-    /// <summary>Whether the price list holds the product with a term of that many days.</summary>
-    private bool Offers(int product, int days)
-    {
-        using var prices = JsonDocument.Parse(_priceList);
-        return prices.RootElement.GetProperty("products").EnumerateArray().Any(entry =>
-            entry.GetProperty("productID").GetInt32() == product
-            && entry.GetProperty("productDetails").EnumerateArray().Any(term => term.GetProperty("productTermDays").GetInt32() == days));
     }
 
     /// <summary>Reads the CSR, the names and how they are proven, as the plugin sends them for one name or several.</summary>
