@@ -3,26 +3,20 @@ using System.Security.Cryptography.X509Certificates;
 
 namespace Sectigo.Replacement;
 
-/// <summary>What a placed order or a replacement asks for: the CSR, the names, how they are proven and the unique value.</summary>
+/// <summary>What a placed order or a replacement asks for: the CSR, the names and how they are proven.</summary>
 internal sealed record ReplacementRequest(
     CertificateRequest Csr,
     IReadOnlyList<string> Names,
-    string Method,
-    IReadOnlyList<string> Approvers,
-    string? UniqueValue);
+    string Method);
 
 /// <summary>One order the replacement holds.</summary>
-internal sealed class ReplacementOrder(long number, string? foreignOrderNumber, int product, int days, bool test, ReplacementRequest request)
+internal sealed class ReplacementOrder(long number, string? foreignOrderNumber, int days, ReplacementRequest request)
 {
     public long Number { get; } = number;
 
     public string? ForeignOrderNumber { get; } = foreignOrderNumber;
 
-    public int Product { get; } = product;
-
     public int Days { get; } = days;
-
-    public bool Test { get; } = test;
 
     /// <summary>The request domain control is being proven for: the order's own, or a replacement's.</summary>
     public ReplacementRequest Request { get; set; } = request;

@@ -147,7 +147,7 @@ public sealed class SectigoApiReplacement : HttpMessageHandler
         }
 
         var number = ++_lastOrderNumber;
-        _orders[number] = new ReplacementOrder(number, foreignOrderNumber, product, days, fields.GetValueOrDefault("test") == "Y", request);
+        _orders[number] = new ReplacementOrder(number, foreignOrderNumber, days, request);
         return [.. Code(0), ("orderNumber", Number(number))];
     }
 
@@ -195,7 +195,7 @@ public sealed class SectigoApiReplacement : HttpMessageHandler
             && method is "EMAIL" or "HTTP_CSR_HASH" or "HTTPS_CSR_HASH" or "CNAME_CSR_HASH"
             && (method != "EMAIL" || (approvers.Length == names.Length && approvers.All(approver => approver.Contains('@'))));
         return valid
-            ? (0, new ReplacementRequest(csr, names, method, approvers, fields.GetValueOrDefault("uniqueValue")))
+            ? (0, new ReplacementRequest(csr, names, method))
             : (InvalidArgument, null);
     }
 
