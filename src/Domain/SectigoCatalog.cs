@@ -77,9 +77,9 @@ public static partial class SectigoCatalog
             return null;
         }
 
-        // Terms with a price of zero or less are ignored, and a product left with no priced term
-        // is dropped.
-        var terms = product.Terms.Where(term => term.Price > 0).ToList();
+        // Terms with a price of zero or less, or a day count MonthsOf cannot map, are ignored, and a
+        // product left with no such term is dropped.
+        var terms = product.Terms.Where(term => term.Price > 0 && SectigoTerms.MonthsOf(term.Days) is not null).ToList();
         if (terms.Count == 0)
         {
             return null;
@@ -94,8 +94,6 @@ public static partial class SectigoCatalog
                 ? CertificateCoverage.Wildcard
                 : CertificateCoverage.SingleDomain;
 
-        // A term whose day count MonthsOf cannot map adds a 0 to this list rather than being
-        // skipped.
         var years = terms.Select(term => SectigoTerms.MonthsOf(term.Days).GetValueOrDefault())
             .Distinct()
             .Order()
