@@ -3,16 +3,13 @@ using Hostpanel.Sdk.Plugins.Certificates;
 using Hostpanel.Sdk.Plugins.Enums;
 using Hostpanel.Sdk.Plugins.Provisioning;
 using Hostpanel.Sdk.Plugins.Results;
+using Hostpanel.Sdk.Plugins.Store;
 using Renrelia.Hostpanel.Plugins.Sectigo.Application.Interfaces;
 using Renrelia.Hostpanel.Plugins.Sectigo.Infrastructure;
 using Renrelia.Hostpanel.Plugins.Sectigo.Infrastructure.Configuration;
 using Renrelia.Hostpanel.Plugins.Sectigo.Infrastructure.Storage;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
-using ProvisioningPanelConnectionTestResult = Hostpanel.Sdk.Plugins.Provisioning.PanelConnectionTestResult;
-using ProvisioningPanelConnectionOutcome = Hostpanel.Sdk.Plugins.Enums.PanelConnectionOutcome;
-using ProvisioningPanelActionResult = Hostpanel.Sdk.Plugins.Provisioning.PanelActionResult;
-using ProvisioningPanelServerConnection = Hostpanel.Sdk.Plugins.Provisioning.PanelServerConnection;
 
 namespace Renrelia.Hostpanel.Plugins.Sectigo.Application;
 
@@ -88,7 +85,7 @@ public sealed class SectigoProvisioningProvider : ProvisioningProviderBase, IPro
         IConfiguration configuration,
         ILogger<SectigoProvisioningProvider> logger,
         IPanelTransport transport,
-        global::Hostpanel.Sdk.Plugins.Store.IPluginStore store)
+        IPluginStore store)
         : this(configuration, logger, transport, store, TimeProvider.System)
     {
     }
@@ -116,7 +113,7 @@ public sealed class SectigoProvisioningProvider : ProvisioningProviderBase, IPro
         IConfiguration configuration,
         ILogger<SectigoProvisioningProvider> logger,
         IPanelTransport transport,
-        global::Hostpanel.Sdk.Plugins.Store.IPluginStore store,
+        IPluginStore store,
         TimeProvider time)
         : base(PluginId, configuration, logger)
     {
@@ -267,7 +264,7 @@ public sealed class SectigoProvisioningProvider : ProvisioningProviderBase, IPro
     /// <summary>
     /// Cancels a certificate that was ordered but never used.
     /// </summary>
-    public Task<ProvisioningPanelActionResult> CancelAsync(
+    public Task<PanelActionResult> CancelAsync(
         CertificateActionContext context,
         CancellationToken ct)
     {
@@ -278,7 +275,7 @@ public sealed class SectigoProvisioningProvider : ProvisioningProviderBase, IPro
     /// <summary>
     /// Revokes a certificate that has already been issued.
     /// </summary>
-    public Task<ProvisioningPanelActionResult> RevokeAsync(
+    public Task<PanelActionResult> RevokeAsync(
         CertificateActionContext context,
         CancellationToken ct)
     {
@@ -299,13 +296,13 @@ public sealed class SectigoProvisioningProvider : ProvisioningProviderBase, IPro
     /// Success when the API is reachable and the credentials are accepted, or a classified failure
     /// otherwise.
     /// </returns>
-    public Task<ProvisioningPanelConnectionTestResult> TestServerConnectionAsync(
+    public Task<PanelConnectionTestResult> TestServerConnectionAsync(
         PanelTestConnectionContext context,
         CancellationToken ct)
     {
         // An account that names no endpoint reports CredentialsRefused, because the connection
         // test carries its own outcome type rather than a refusal reason.
-        return OnAccountAsync(context.Server, ProvisioningPanelConnectionTestResult.Failed(ProvisioningPanelConnectionOutcome.CredentialsRefused), (ISectigoApi api) =>
+        return OnAccountAsync(context.Server, PanelConnectionTestResult.Failed(PanelConnectionOutcome.CredentialsRefused), (ISectigoApi api) =>
             _catalog.TestConnectionAsync(api, ct));
     }
 
@@ -315,11 +312,11 @@ public sealed class SectigoProvisioningProvider : ProvisioningProviderBase, IPro
     /// <returns>
     /// A refused action result.
     /// </returns>
-    private static ProvisioningPanelActionResult DeniedAction()
+    private static PanelActionResult DeniedAction()
     {
         // UnsupportedMode is the one reason every action hook gives when the account cannot be
         // used.
-        return ProvisioningPanelActionResult.Refused(PanelRefusalReason.UnsupportedMode);
+        return PanelActionResult.Refused(PanelRefusalReason.UnsupportedMode);
     }
 
     /// <summary>
@@ -369,7 +366,7 @@ public sealed class SectigoProvisioningProvider : ProvisioningProviderBase, IPro
     /// <returns>
     /// The outcome of the operation, or <paramref name="unusable"/>.
     /// </returns>
-    private Task<TResult> OnAccountAsync<TResult>(ProvisioningPanelServerConnection server, TResult unusable, Func<ISectigoApi, Task<TResult>> run)
+    private Task<TResult> OnAccountAsync<TResult>(PanelServerConnection server, TResult unusable, Func<ISectigoApi, Task<TResult>> run)
     {
         // TryCreate gives null when the account's credentials do not identify a Sectigo endpoint.
         // In that case the operation never runs, and no HTTP client or API client is created.
