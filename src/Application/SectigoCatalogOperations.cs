@@ -18,7 +18,7 @@ namespace Renrelia.Hostpanel.Plugins.Sectigo.Application
         /// Only code -16 is read as bad credentials; every other failure code is treated as an
         /// error.
         /// </summary>
-        private const int AccessDenied = -16;
+        private const int AccessDenied = SectigoErrorCodes.PermissionDenied;
 
         public async Task<ValueResult<IReadOnlyList<CertificateProduct>, PanelRefusalReason>>
             ListProductsAsync(ISectigoApi api, CancellationToken ct)

@@ -192,7 +192,7 @@ internal sealed class SectigoOrderOperations(ILogger logger, ISectigoOrders orde
         ISectigoApi api, string foreignOrderNumber, SectigoDcvPlan? plan, CancellationToken ct)
     {
         var collected = await api.FindByForeignOrderNumberAsync(foreignOrderNumber, ct);
-        if (collected.Code == -16)
+        if (collected.Code == SectigoErrorCodes.PermissionDenied)
         {
             return ValueResult<CertificateOrderState, PanelRefusalReason>.Refused(PanelRefusalReason.Unavailable);
         }
@@ -231,7 +231,7 @@ internal sealed class SectigoOrderOperations(ILogger logger, ISectigoOrders orde
     {
         // The placement may have failed because the order already exists, so it is looked up
         // again, except on -16. A refusal from that lookup has no value and falls through.
-        if (code != -16)
+        if (code != SectigoErrorCodes.PermissionDenied)
         {
             var recovered = (await FindAsync(api, foreignOrderNumber, plan, ct)).Value;
             if (recovered is not null)
@@ -241,7 +241,7 @@ internal sealed class SectigoOrderOperations(ILogger logger, ISectigoOrders orde
         }
 
         // -4 is always thrown, even if a refusal is named for it.
-        if (code != -4 && SectigoRefusals.OfOrder(code) is { } reason)
+        if (code != SectigoErrorCodes.InvalidArgument && SectigoRefusals.OfOrder(code) is { } reason)
         {
             _logger.LogWarning("Sectigo refused an order (error code {Code}).", code);
             return ValueResult<CertificateOrderState, PanelRefusalReason>.Refused(reason);

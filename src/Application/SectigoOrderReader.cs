@@ -77,13 +77,13 @@ internal sealed class SectigoOrderReader(ISectigoOrders orders, TimeProvider tim
     public async Task<ValueResult<T, PanelRefusalReason>> ExplainAsync<T>(
         ISectigoApi api, long orderNumber, int code, CancellationToken ct) where T : class
     {
-        if (code == -16)
+        if (code == SectigoErrorCodes.PermissionDenied)
         {
             return ValueResult<T, PanelRefusalReason>.Refused(PanelRefusalReason.Unavailable);
         }
 
         var report = await api.FindByOrderNumberAsync(orderNumber, ct);
-        if (report.Code == -16)
+        if (report.Code == SectigoErrorCodes.PermissionDenied)
         {
             return ValueResult<T, PanelRefusalReason>.Refused(PanelRefusalReason.Unavailable);
         }

@@ -11,12 +11,13 @@ public static class SectigoRefusals
     {
         // The certificate request is not one the CA will sign.
         _ when SectigoErrorCodes.IsCsrError(code) => PanelRefusalReason.InvalidCsr,
-        >= -118 and <= -114 => PanelRefusalReason.AccessDenied,
-        -15 => PanelRefusalReason.TemporarilyUnavailable,
-        -16 or -90 or -91 or -150 => PanelRefusalReason.WaitForResolution,
-        -4 or -36 => PanelRefusalReason.InvalidRequest,
-        -70 => PanelRefusalReason.RejectedByAuthority,
-        -26 => PanelRefusalReason.UnsupportedProduct,
+        >= SectigoErrorCodes.LastProductError and <= SectigoErrorCodes.FirstProductError => PanelRefusalReason.AccessDenied,
+        SectigoErrorCodes.NotEnoughCredit => PanelRefusalReason.TemporarilyUnavailable,
+        SectigoErrorCodes.PermissionDenied or SectigoErrorCodes.VoucherDenied
+            or SectigoErrorCodes.AutoApplyDenied or SectigoErrorCodes.ContextDenied => PanelRefusalReason.WaitForResolution,
+        SectigoErrorCodes.InvalidArgument or SectigoErrorCodes.AlreadyExpired => PanelRefusalReason.InvalidRequest,
+        SectigoErrorCodes.InvalidEmail => PanelRefusalReason.RejectedByAuthority,
+        SectigoErrorCodes.BeingIssued => PanelRefusalReason.UnsupportedProduct,
         _ => null,
     };
 }

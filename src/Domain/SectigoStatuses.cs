@@ -16,19 +16,19 @@ namespace Renrelia.Hostpanel.Plugins.Sectigo.Domain
         {
             switch (code)
             {
-                case 0:
+                case SectigoErrorCodes.Success:
                     return CertificateStatus.Incomplete;
-                case -22:
+                case SectigoErrorCodes.AwaitingPayment:
                     return CertificateStatus.Pending;
-                case -20:
+                case SectigoErrorCodes.Rejected:
                     // Code -20 is the only one that splits on the cancelled flag.
                     if (cancelled)
                         return CertificateStatus.Cancelled;
                     return CertificateStatus.TransactionFailed;
-                case -21:
+                case SectigoErrorCodes.Revoked:
                     return CertificateStatus.Revoked;
-                case 1:
-                case 2:
+                case SectigoErrorCodes.AwaitingPaymentOrAvailable:
+                case SectigoErrorCodes.CertificateAttached:
                     // Codes 1 and 2 count as Expired once notAfter is at or before now; with no
                     // notAfter the order stays Active.
                     return notAfter is { } expiry && expiry <= now

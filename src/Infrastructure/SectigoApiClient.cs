@@ -46,14 +46,14 @@ internal sealed class SectigoApiClient : ISectigoApi
             new SectigoCall(operation, "/products/!getAvailableProducts", Array.Empty<KeyValuePair<string, string>>()), ct);
         if (reply.Status == HttpStatusCode.OK)
         {
-            return SectigoReply<SectigoPriceList>.Accept(0, ReadPriceList(reply.Text));
+            return SectigoReply<SectigoPriceList>.Accept(SectigoErrorCodes.Success, ReadPriceList(reply.Text));
         }
 
         // Rejected credentials come back as failure code -16 rather than an exception, so callers
         // can report a bad login. Any other non-OK status throws.
         if (reply.Status is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
         {
-            return SectigoReply<SectigoPriceList>.Fail(-16);
+            return SectigoReply<SectigoPriceList>.Fail(SectigoErrorCodes.PermissionDenied);
         }
 
         throw new SectigoApiException(
@@ -128,7 +128,7 @@ internal sealed class SectigoApiClient : ISectigoApi
         // Codes above 1 are treated as unexpected even when an order number is present, and so is
         // a missing or non-positive order number; only 0 and 1 reach the caller, with code 1
         // setting the second SectigoPlacedOrder argument.
-        if (form.Code > 1
+        if (form.Code > SectigoErrorCodes.AwaitingPaymentOrAvailable
             || form.Number("orderNumber") is not { } orderNumber
             || orderNumber <= 0)
         {
@@ -137,7 +137,7 @@ internal sealed class SectigoApiClient : ISectigoApi
         }
 
         return SectigoReply<SectigoPlacedOrder>.Accept(form.Code,
-            new SectigoPlacedOrder(orderNumber, form.Code == 1));
+            new SectigoPlacedOrder(orderNumber, form.Code == SectigoErrorCodes.AwaitingPaymentOrAvailable));
     }
 
     /// <inheritdoc />
@@ -168,7 +168,7 @@ internal sealed class SectigoApiClient : ISectigoApi
         }
 
         // Codes 0 to 2 are accepted and passed on as the reply code; anything higher throws.
-        if (form.Code > 2)
+        if (form.Code > SectigoErrorCodes.CertificateAttached)
         {
             throw new SectigoApiException(
                 SectigoApiFailureKind.Unexpected, operation, $"status code {form.Code}");

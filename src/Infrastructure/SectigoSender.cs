@@ -142,7 +142,7 @@ internal sealed class SectigoSender
     /// </summary>
     private void Check(SectigoCall call, int code)
     {
-        if (code == -42)
+        if (code == SectigoErrorCodes.CallLimitReached)
         {
             throw new SectigoApiException(SectigoApiFailureKind.RateLimited, call.Operation, "the call limit is reached");
         }
