@@ -191,21 +191,21 @@ internal sealed class SectigoOrderOperations(ILogger logger, ISectigoOrders orde
     private async Task<ValueResult<CertificateOrderState, PanelRefusalReason>> FindAsync(
         ISectigoApi api, string foreignOrderNumber, SectigoDcvPlan? plan, CancellationToken ct)
     {
-        var collected = await api.FindByForeignOrderNumberAsync(foreignOrderNumber, ct);
-        if (collected.Code == SectigoErrorCodes.PermissionDenied)
+        var report = await api.FindByForeignOrderNumberAsync(foreignOrderNumber, ct);
+        if (report.Code == SectigoErrorCodes.PermissionDenied)
         {
             return ValueResult<CertificateOrderState, PanelRefusalReason>.Refused(PanelRefusalReason.Unavailable);
         }
 
-        if (collected.Value is not { } orders)
+        if (report.Value is not { } entries)
         {
-            throw new SectigoApiException(SectigoApiFailureKind.Unexpected, "web host report", $"error code {collected.Code}");
+            throw new SectigoApiException(SectigoApiFailureKind.Unexpected, "web host report", $"error code {report.Code}");
         }
 
         // An exact foreign order number match wins. Otherwise the first listed order with no
         // foreign order number is taken. An empty report is NotFound.
-        var entry = orders.FirstOrDefault(order => order.ForeignOrderNumber == foreignOrderNumber)
-            ?? orders.FirstOrDefault(order => order.ForeignOrderNumber is null);
+        var entry = entries.FirstOrDefault(order => order.ForeignOrderNumber == foreignOrderNumber)
+            ?? entries.FirstOrDefault(order => order.ForeignOrderNumber is null);
         if (entry is not { })
         {
             return ValueResult<CertificateOrderState, PanelRefusalReason>.NotFound();

@@ -43,12 +43,12 @@ public static partial class SectigoCatalog
         var products = new List<CertificateProduct>();
         foreach (var product in prices.Products)
         {
-            var catalog = ToProduct(product, currency);
+            var offered = ToProduct(product, currency);
             // The entry is converted before its id is recorded. A malformed entry therefore never
             // claims an id, and a later valid entry with the same id is still kept.
-            if (catalog is not null && seen.Add(product.ProductId))
+            if (offered is not null && seen.Add(product.ProductId))
             {
-                products.Add(catalog);
+                products.Add(offered);
             }
         }
 
@@ -94,15 +94,15 @@ public static partial class SectigoCatalog
                 ? CertificateCoverage.Wildcard
                 : CertificateCoverage.SingleDomain;
 
-        var years = terms.Select(term => SectigoTerms.MonthsOf(term.Days).GetValueOrDefault())
+        var months = terms.Select(term => SectigoTerms.MonthsOf(term.Days).GetValueOrDefault())
             .Distinct()
             .Order()
             .ToList();
         // This picks the shortest term, then the fewest minimum seats, not the lowest price.
-        var cheapest = terms.OrderBy(term => term.Days)
+        var shortest = terms.OrderBy(term => term.Days)
             .ThenBy(term => term.MinSeats)
             .First();
-        var priced = currency is not null && cheapest.Price >= 0;
+        var priced = currency is not null && shortest.Price >= 0;
 
         return new CertificateProduct(
             product.ProductId.ToString(CultureInfo.InvariantCulture),
@@ -110,9 +110,9 @@ public static partial class SectigoCatalog
             level,
             coverage,
             coverage == CertificateCoverage.MultiDomain ? maxSeats : 0,
-            years)
+            months)
         {
-            Cost = priced ? cheapest.Price : null,
+            Cost = priced ? shortest.Price : null,
             Currency = priced ? currency : null,
         };
     }

@@ -28,14 +28,14 @@ internal sealed class SectigoSender
     private readonly SectigoLimits _limits;
 
     /// <summary>Initializes a new instance of the <see cref="SectigoSender"/> class.</summary>
-    /// <param name="http">The client to send with.</param>
+    /// <param name="client">The client to send with.</param>
     /// <param name="endpoint">The API's address and the account that sends the calls.</param>
     /// <param name="logger">The log to record a call Sectigo refused.</param>
     /// <param name="limits">How long a call may take and how long an answer may be.</param>
     /// <param name="time">The clock that bounds one call by its deadline.</param>
-    public SectigoSender(HttpClient http, SectigoEndpoint endpoint, ILogger logger, SectigoLimits limits, TimeProvider time)
+    public SectigoSender(HttpClient client, SectigoEndpoint endpoint, ILogger logger, SectigoLimits limits, TimeProvider time)
     {
-        _client = http;
+        _client = client;
         _http = new PluginHttp(time);
         _endpoint = endpoint;
         _logger = logger;
