@@ -63,8 +63,7 @@ internal sealed class SectigoStatusOperations
     {
         // A reference that does not parse as an order number returns NotFound without any call to
         // Sectigo.
-        long? number = SectigoOrderNumbers.TryParse(service.ProvisioningRef);
-        if (number is not { } orderNumber)
+        if (SectigoOrderNumbers.TryParse(service.ProvisioningRef) is not { } orderNumber)
         {
             return Task.FromResult(ValueResult<CertificateOrderState, PanelRefusalReason>.NotFound());
         }
@@ -90,8 +89,7 @@ internal sealed class SectigoStatusOperations
     /// </returns>
     public async Task<ValueResult<IssuedCertificate, PanelRefusalReason>> DownloadAsync(ISectigoApi api, PanelService service, CancellationToken ct)
     {
-        long? number = SectigoOrderNumbers.TryParse(service.ProvisioningRef);
-        if (number is not { } orderNumber)
+        if (SectigoOrderNumbers.TryParse(service.ProvisioningRef) is not { } orderNumber)
         {
             return ValueResult<IssuedCertificate, PanelRefusalReason>.NotFound();
         }

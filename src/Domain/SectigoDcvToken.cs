@@ -32,7 +32,7 @@ public sealed record SectigoDcvToken(string Md5, string Sha256, string UniqueVal
     {
         // Convert.ToHexString yields uppercase. The MD5 stays uppercase in the HTTP file name and
         // is lowercased only for the CNAME host.
-        var md5 = Convert.ToHexString(System.Security.Cryptography.MD5.HashData(der));
+        var md5 = Convert.ToHexString(MD5.HashData(der));
         // This is 64 lowercase hex characters, written as the first line of the HTTP document and
         // split in two for the CNAME target.
         var sha256 = Convert.ToHexString(SHA256.HashData(der)).ToLowerInvariant();

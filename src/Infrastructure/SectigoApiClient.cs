@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Net;
+using System.Text.Json;
 using Hostpanel.Sdk.Plugins;
 using Hostpanel.Sdk.Plugins.Certificates;
 using Hostpanel.Sdk.Plugins.Enums;
@@ -363,9 +364,9 @@ internal sealed class SectigoApiClient : ISectigoApi
         {
             // Malformed JSON is handled like JSON without products, so both surface as the same
             // Unexpected failure.
-            wire = System.Text.Json.JsonSerializer.Deserialize<SectigoPriceListWire>(text, SectigoJson.Options);
+            wire = JsonSerializer.Deserialize<SectigoPriceListWire>(text, SectigoJson.Options);
         }
-        catch (System.Text.Json.JsonException)
+        catch (JsonException)
         {
             wire = null;
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -79,7 +80,7 @@ internal sealed class SectigoSender
 
         // Only the first line holds the code. Splitting at most once leaves the rest whole, and
         // Trim strips the '\r' of a CRLF ending. An empty body fails the parse and is Unexpected.
-        if (!int.TryParse(reply.Text.Split('\n', 2)[0].Trim(), System.Globalization.NumberStyles.AllowLeadingSign, System.Globalization.CultureInfo.InvariantCulture, out int code))
+        if (!int.TryParse(reply.Text.Split('\n', 2)[0].Trim(), NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out int code))
         {
             throw new SectigoApiException(SectigoApiFailureKind.Unexpected, call.Operation, "the answer has no status code");
         }
@@ -180,17 +181,16 @@ internal sealed class SectigoSender
         PluginHttpFault.RedirectToOtherHost => new SectigoApiException(SectigoApiFailureKind.Unexpected, call.Operation, "the answer did not come from the service's address"),
         PluginHttpFault.Timeout => new SectigoApiException(SectigoApiFailureKind.TimedOut, call.Operation, "the service did not answer within the deadline"),
         PluginHttpFault.NetworkError => new SectigoApiException(SectigoApiFailureKind.Unreachable, call.Operation, "the service could not be reached"),
-        _ => throw new System.InvalidOperationException("Unknown HTTP fault."),
+        _ => throw new InvalidOperationException("Unknown HTTP fault."),
     };
 
     private HttpRequestMessage BuildMessage(SectigoCall call)
     {
         // The account's login fields go before the call's own fields. All of them travel in the
         // POST body, never in the address.
-        var message = new HttpRequestMessage(HttpMethod.Post, _endpoint.Resolve(call.Path))
+        return new HttpRequestMessage(HttpMethod.Post, _endpoint.Resolve(call.Path))
         {
             Content = new FormUrlEncodedContent(_endpoint.LoginFields().Concat(call.Fields)),
         };
-        return message;
     }
 }

@@ -22,7 +22,7 @@ internal sealed class SectigoOrderStore(IPluginStore store) : ISectigoOrders
     /// </summary>
     public async Task<SectigoOrderRecord?> FindAsync(
         long orderNumber,
-        CancellationToken ct) => (Read(await _store.GetAsync(KeyOf(orderNumber), ct))) is { } stored
+        CancellationToken ct) => Read(await _store.GetAsync(KeyOf(orderNumber), ct)) is { } stored
         && stored.OrderNumber == orderNumber ? stored : null;
 
     public Task SaveAsync(
